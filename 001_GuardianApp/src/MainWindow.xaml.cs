@@ -78,12 +78,12 @@ public partial class MainWindow : Window
         SetState(status.Installed ? "guardian-online" : "guardian-offline");
         string unlockText = status.Unlock.Phase switch
         {
-            Guardian.Core.UnlockPhase.Pending => $"unlock pending — {status.Unlock.MinutesRemaining} min remaining",
-            Guardian.Core.UnlockPhase.Matured => "unlock MATURED — uninstall permitted",
+            Guardian.Core.UnlockPhase.Cooling => $"unlock pending — {status.Unlock.MinutesRemaining} min remaining",
+            Guardian.Core.UnlockPhase.Mature => "unlock MATURED — uninstall permitted",
             _ => "fully locked",
         };
 
-        string engine = status.Mode == Guardian.Core.EngineMode.DnsProxy
+        string engine = status.Mode == Guardian.Core.EngineMode.Dns
             ? $"DNS proxy ({(status.DnsRedirected ? "system DNS redirected" : "not redirected")})"
             : "hosts file";
 
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
 
     private async void OnRefresh(object s, RoutedEventArgs e) => await RefreshAsync();
     private async void OnRefreshCurated(object s, RoutedEventArgs e)
-        => await RunAsync(() => _client.SendAsync(IpcCommand.RefreshCuratedLists), "Curated lists refreshed.");
+        => await RunAsync(() => _client.SendAsync(IpcCommand.RefreshCuratedList), "Curated lists refreshed.");
 
     private async void OnInstall(object s, RoutedEventArgs e)
     {
@@ -288,8 +288,8 @@ public partial class MainWindow : Window
         {
             // Email is trimmed and the password is sent as entered; GuardPassword is cleared in
             // finally even if sign-in throws.
-            var (ok, msg) = await HonorGuardClient.SignInAsync(GuardEmail.Text.Trim(), GuardPassword.Password);
-            GuardStatus.Text = msg;
+            var (ok, error, _) = await AccountClient.Shared.SignInAsync(GuardEmail.Text.Trim(), GuardPassword.Password);
+            GuardStatus.Text = ok ? "Signed in as " + AccountClient.Shared.Current?.Email : error;
         }
         catch (Exception ex)
         {
@@ -371,9 +371,9 @@ public partial class MainWindow : Window
             "This clears enforcement (hosts block, DoH firewall, CA trust). It only succeeds if the cooling-off window has elapsed. Continue?",
             "Uninstall Guardian", MessageBoxButton.YesNo, MessageBoxImage.Warning);
         if (confirm != MessageBoxResult.Yes) return;
-        // AuthorizeUninstall only succeeds once the unlock has matured. Before that the service's
+        // Uninstall only succeeds once the unlock has matured. Before that the service's
         // error is shown through RunAsync.
-        await RunAsync(() => _client.SendAsync(IpcCommand.AuthorizeUninstall, new PartnerPasswordRequest { PartnerPassword = PartnerPw.Password }),
+        await RunAsync(() => _client.SendAsync(IpcCommand.Uninstall, new PartnerPasswordRequest { PartnerPassword = PartnerPw.Password }),
             "Uninstall authorized. Run installer\\uninstall-dev.ps1 to remove the service.");
     }
 
@@ -453,7 +453,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var (ok, res, _) = await _client.SendAsync<MessageLogResult>(IpcCommand.GetMessages);
+            var (ok, res, _) = await _client.SendAsync<MessageLogResult>(IpcCommand.ListMessages);
             if (ok && res is not null) MessagesFeed.ItemsSource = res.Messages;
         }
         catch (Exception ex) { App.Log("LoadMessagesAsync", ex); }

@@ -77,7 +77,7 @@ public sealed class UiBridge
 
             // This machine's login token goes along with an enrollment request - the UI doesn't
             // hold it.
-            if (command == IpcCommand.Enroll)
+            if (command == IpcCommand.EnrollRelay)
             {
                 // Any userToken the page put in the payload is replaced here, so the service only
                 // ever sees this machine's token.

@@ -8,7 +8,7 @@ namespace Guardian.Service;
 
 public sealed class EnforcementEngine
 {
-    const string HostsStartMarker = "# === GUARDIAN START - managed by app.projectjallerel.guardian, do not edit ===";
+    const string HostsStartMarker = "# === GUARDIAN START - managed by app.bradeno.guardian, do not edit ===";
     const string HostsEndMarker = "# === GUARDIAN END ===";
 
     private readonly DnsProxyServer? _dns;

@@ -158,7 +158,7 @@ public sealed class GateService
         config.ConfigureFirefox = settings.ConfigureFirefox;
         config.EnableHttpsBlockPage = settings.EnableHttpsBlockPage;
         config.AccountabilityMode = settings.Mode;
-        if (config.Mode == EngineMode.DnsRedirect && config.UpstreamDns.Count == 0)
+        if (config.Mode == EngineMode.Dns && config.UpstreamDns.Count == 0)
         {
             // Preserve the resolvers this device was using so leaving DNS-redirect mode (where
             // we'd look like the device's resolver to Windows) restores normal operation.

@@ -46,6 +46,10 @@ public sealed class PipeServer
 
     private static NamedPipeServerStream CreateServer()
     {
+        // Pipe ACLs exist only on Windows; elsewhere PipeSecurity throws, so the pipe goes plain.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream(Protocol.PipeName, PipeDirection.InOut,
+                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var sec = new PipeSecurity();
         sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
             PipeAccessRights.FullControl, AccessControlType.Allow));
@@ -285,8 +289,8 @@ public sealed class PipeServer
                 // the async pipe loop while it waits on the relay.
                 var (ok, msg) = await Task.Run(() =>
                     GuardianService.Notify.DeviceClaim.ClaimDevice(
-                        cfg.RelayUrl, cfg.PartnerEmails, cfg.RelayToken, cfg.RelayDeviceId,
-                        cfg.BearerJwt, cfg.ServiceAccountJson, p.Pin));
+                        cfg.RelayUrl, cfg.PartnerEmails, cfg.RelayDeviceToken, cfg.RelayDeviceId,
+                        cfg.BearerJwt, cfg.ServiceAccountJson, p.UserToken));
                 GuardianLog.Write(ok ? "device claimed by account" : $"relay claim failed: {msg}");
                 return ok
                     ? IpcResponse.Success(new BoolMessageResult { Value = true })
