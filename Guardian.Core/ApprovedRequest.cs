@@ -1,0 +1,41 @@
+using System.Text.Json;
+
+namespace Guardian.Core;
+
+/// <summary>A guardian's approved request, as the relay's removal poll hands it over:
+/// <c>{"request": {"id","kind","proof","disable_hours","immediate"}}</c>.</summary>
+public sealed class ApprovedRequest
+{
+    public string Id { get; init; } = "";
+    public string Kind { get; init; } = "";
+    public string Proof { get; init; } = "";
+    public int? DisableHours { get; init; }
+    public bool Immediate { get; init; }
+
+    /// <summary>Null when no request waits, or the reply is unreadable or has no id.</summary>
+    public static ApprovedRequest? FromPoll(string raw)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(raw);
+            if (doc.RootElement.ValueKind != JsonValueKind.Object
+                || !doc.RootElement.TryGetProperty("request", out var r)
+                || r.ValueKind != JsonValueKind.Object) return null;
+            var id = Str(r, "id");
+            if (string.IsNullOrEmpty(id)) return null;
+            return new ApprovedRequest
+            {
+                Id = id,
+                Kind = Str(r, "kind") ?? "",
+                Proof = Str(r, "proof") ?? "",
+                DisableHours = r.TryGetProperty("disable_hours", out var h) && h.ValueKind == JsonValueKind.Number
+                    && h.TryGetInt32(out var n) ? n : null,
+                Immediate = r.TryGetProperty("immediate", out var i) && i.ValueKind == JsonValueKind.True,
+            };
+        }
+        catch (JsonException) { return null; }
+    }
+
+    private static string? Str(JsonElement e, string name)
+        => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+}
