@@ -9,7 +9,6 @@ public static class DeviceClaim
     /// serviceAccountJson are not needed for this relay.</summary>
     public static (bool ok, string? message) ClaimDevice(string relayUrl, List<string> partnerEmails, string? relayToken, string? deviceId, string? bearerJwt, string? serviceAccountJson, string userToken)
     {
-        if (string.IsNullOrWhiteSpace(userToken)) return (false, "sign in first");
         var (status, text) = GuardianRelay.Post(relayUrl.TrimEnd('/') + "/claim", relayToken,
             new { user_token = userToken, device_id = deviceId, emails = partnerEmails });
         return GuardianRelay.Ok(status) ? (true, null) : (false, GuardianRelay.ErrorOf(status, text));
