@@ -51,7 +51,7 @@ public sealed class NotifyTests(ServiceFixture fx) : IDisposable
         await fx.InstallFreshAsync(configure: c => c.Notify.WebhookUrl = _ep.Url + "/hook");
         Assert.True((await fx.Send(IpcCommand.TestNotify, new PartnerPasswordRequest { PartnerPassword = ServiceFixture.Password })).Ok);
         await _ep.Wait("hook", b => b.GetProperty("event").GetString() == "test");
-        Assert.Contains("test alert", File.ReadAllText(GuardianPaths.Outbox));
+        await Until(() => File.ReadAllText(GuardianPaths.Outbox).Contains("test alert"));
 
         _ep.Reply = _ => (200, "{}");
         await Until(() => !File.ReadAllText(GuardianPaths.Outbox).Contains("test alert"));

@@ -71,7 +71,12 @@ public sealed class ServiceFixture : IAsyncLifetime
     /// fetches lists from this fixture's listener.</summary>
     public void Reset(Action<GuardianConfig>? configure = null)
     {
-        if (Directory.Exists(StateDir)) Directory.Delete(StateDir, recursive: true);
+        // The service may be writing a file into it (an alert, the log) while it goes.
+        for (var attempt = 0; Directory.Exists(StateDir); attempt++)
+        {
+            try { Directory.Delete(StateDir, recursive: true); }
+            catch (IOException) when (attempt < 20) { Thread.Sleep(50); }
+        }
         Directory.CreateDirectory(StateDir);
         File.WriteAllText(HostsFile, "127.0.0.1 localhost\n10.1.2.3 printer.lan\n");
         var config = new GuardianConfig { ListBaseUrl = ListBaseUrl, AdListUrl = ListBaseUrl + "ads.txt" };

@@ -47,9 +47,13 @@ public sealed class PipeServer
     private static NamedPipeServerStream CreateServer()
     {
         // Pipe ACLs exist only on Windows; elsewhere PipeSecurity throws, so the pipe goes plain.
+        // There the listening socket closes with the last instance, which resets a client that
+        // connects between two requests; a spare instance that never accepts keeps it open.
         if (!OperatingSystem.IsWindows())
-            return new NamedPipeServerStream(Protocol.PipeName, PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        {
+            _spare ??= PlainServer();
+            return PlainServer();
+        }
         var sec = new PipeSecurity();
         sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
             PipeAccessRights.FullControl, AccessControlType.Allow));
@@ -75,6 +79,12 @@ public sealed class PipeServer
             0, 0,
             sec);
     }
+
+    private static NamedPipeServerStream? _spare;
+
+    private static NamedPipeServerStream PlainServer()
+        => new(Protocol.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private async Task HandleConnectionAsync(NamedPipeServerStream server, CancellationToken ct)
     {
