@@ -47,8 +47,16 @@ public sealed class GuardianConfig
     public void Save()
     {
         Directory.CreateDirectory(GuardianPaths.StateDir);
-        File.WriteAllText(GuardianPaths.Config, JsonSerializer.Serialize(this, Json));
+        // Written beside and moved over, so a Load on another thread never reads a half-written
+        // file as "unreadable" and hands back the defaults.
+        lock (SaveGate)
+        {
+            File.WriteAllText(GuardianPaths.Config + ".tmp", JsonSerializer.Serialize(this, Json));
+            File.Move(GuardianPaths.Config + ".tmp", GuardianPaths.Config, overwrite: true);
+        }
     }
+
+    private static readonly object SaveGate = new();
 
     /// <summary>Load, change, save: the config file is SYSTEM-owned, so it is unlocked around the write.</summary>
     public static void Update(Action<GuardianConfig> change)
