@@ -18,16 +18,14 @@ public sealed class ApprovedRequest
         try
         {
             using var doc = JsonDocument.Parse(raw);
-            if (doc.RootElement.ValueKind != JsonValueKind.Object
-                || !doc.RootElement.TryGetProperty("request", out var r)
-                || r.ValueKind != JsonValueKind.Object) return null;
-            var id = Str(r, "id");
+            if (RelayJson.Request(doc) is not { } r) return null;
+            var id = RelayJson.Str(r, "id");
             if (string.IsNullOrEmpty(id)) return null;
             return new ApprovedRequest
             {
                 Id = id,
-                Kind = Str(r, "kind") ?? "",
-                Proof = Str(r, "proof") ?? "",
+                Kind = RelayJson.Str(r, "kind") ?? "",
+                Proof = RelayJson.Str(r, "proof") ?? "",
                 DisableHours = r.TryGetProperty("disable_hours", out var h) && h.ValueKind == JsonValueKind.Number
                     && h.TryGetInt32(out var n) ? n : null,
                 Immediate = r.TryGetProperty("immediate", out var i) && i.ValueKind == JsonValueKind.True,
@@ -35,7 +33,4 @@ public sealed class ApprovedRequest
         }
         catch (JsonException) { return null; }
     }
-
-    private static string? Str(JsonElement e, string name)
-        => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 }

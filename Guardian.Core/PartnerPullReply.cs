@@ -23,7 +23,7 @@ public sealed class PartnerPullReply
             using var doc = JsonDocument.Parse(raw);
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) return new PartnerPullReply();
-            var digest = Str(root, "digest");
+            var digest = RelayJson.Str(root, "digest");
             var wellFormed = digest is not null && Regex.IsMatch(digest, "^[0-9a-f]{64}$");
             int? delay = root.TryGetProperty("delay_hours", out var d) && d.ValueKind == JsonValueKind.Number
                 && d.TryGetInt32(out var n) && n is >= 1 and <= 168 ? n : null;
@@ -33,12 +33,9 @@ public sealed class PartnerPullReply
                 Ready = ready,
                 Digest = ready ? digest : null,
                 DelayHours = delay,
-                LocalEntryUntil = Str(root, "local_entry_until") is { Length: > 0 } u ? u : null,
+                LocalEntryUntil = RelayJson.Str(root, "local_entry_until") is { Length: > 0 } u ? u : null,
             };
         }
         catch (JsonException) { return new PartnerPullReply(); }
     }
-
-    private static string? Str(JsonElement e, string name)
-        => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 }

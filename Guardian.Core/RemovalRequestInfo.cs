@@ -20,16 +20,14 @@ public sealed class RemovalRequestInfo
         try
         {
             using var doc = JsonDocument.Parse(text);
-            if (doc.RootElement.ValueKind != JsonValueKind.Object
-                || !doc.RootElement.TryGetProperty("request", out var r)
-                || r.ValueKind != JsonValueKind.Object) return null;
+            if (RelayJson.Request(doc) is not { } r) return null;
             var info = new RemovalRequestInfo
             {
-                Id = Str(r, "id") ?? "",
-                Kind = Str(r, "kind") ?? "",
-                Status = Str(r, "status") ?? "",
-                Reason = Str(r, "reason"),
-                ExpiresAt = Str(r, "expires_at"),
+                Id = RelayJson.Str(r, "id") ?? "",
+                Kind = RelayJson.Str(r, "kind") ?? "",
+                Status = RelayJson.Str(r, "status") ?? "",
+                Reason = RelayJson.Str(r, "reason"),
+                ExpiresAt = RelayJson.Str(r, "expires_at"),
             };
             // An unreadable expiry counts as not expired: the relay's status is what decides.
             var expired = DateTimeOffset.TryParse(info.ExpiresAt, out var exp) && exp <= now;
@@ -38,7 +36,4 @@ public sealed class RemovalRequestInfo
         }
         catch (JsonException) { return null; }
     }
-
-    private static string? Str(JsonElement e, string name)
-        => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 }

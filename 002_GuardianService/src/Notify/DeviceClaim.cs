@@ -9,7 +9,7 @@ public static class DeviceClaim
     /// serviceAccountJson are not needed for this relay.</summary>
     public static (bool ok, string? message) ClaimDevice(string relayUrl, List<string> partnerEmails, string? relayToken, string? deviceId, string? bearerJwt, string? serviceAccountJson, string userToken)
     {
-        var (status, text) = GuardianRelay.Post(relayUrl.TrimEnd('/') + "/claim", relayToken,
+        var (status, text) = GuardianRelay.Post(GuardianRelay.Url(relayUrl, "claim"), relayToken,
             new { user_token = userToken, device_id = deviceId, emails = partnerEmails });
         return GuardianRelay.Ok(status) ? (true, null) : (false, GuardianRelay.ErrorOf(status, text));
     }

@@ -106,7 +106,7 @@ public static class GuardianRelay
         return $"the relay answered {status}";
     }
 
-    private static string Url(string baseUrl, string path) => baseUrl.TrimEnd('/') + "/" + path;
+    internal static string Url(string baseUrl, string path) => baseUrl.TrimEnd('/') + "/" + path;
 
     private static HttpClient MakeClient()
     {
