@@ -23,7 +23,7 @@ public static class BlocklistMath
     {
         var except = new HashSet<string>(exceptions, StringComparer.Ordinal);
         var custom = content.Where(d => !except.Contains(d)).Distinct(StringComparer.Ordinal).ToList();
-        if (!adListOn) return new Layers(custom, []);
+        if (!adListOn) return new Layers(custom, new List<string>());
         var blocked = new HashSet<string>(custom, StringComparer.Ordinal);
         var firewall = adList.Where(d => !except.Contains(d) && !blocked.Contains(d)).Distinct(StringComparer.Ordinal).ToList();
         return new Layers(custom, firewall);

@@ -11,7 +11,7 @@ public static class DomainNormalizer
         var s = (text ?? "").Trim().ToLowerInvariant();
         var scheme = s.IndexOf("://", StringComparison.Ordinal);
         if (scheme >= 0) s = s[(scheme + 3)..];
-        var end = s.IndexOfAny(['/', '?', '#']);
+        var end = s.IndexOfAny(new[] { '/', '?', '#' });
         if (end >= 0) s = s[..end];
         var colon = s.LastIndexOf(':');
         if (colon >= 0 && s[(colon + 1)..].All(char.IsAsciiDigit)) s = s[..colon];

@@ -34,8 +34,6 @@ public static class KeyTransfer
     public static string Open(string privateKey, string sealedBox, string requestId)
     {
         var box = Convert.FromBase64String(sealedBox);
-        if (box.Length < PointLen + NonceLen + TagLen || box[0] != 0x04)
-            throw new CryptographicException("the sealed box is too short or malformed");
         var point = box[..PointLen];
 
         using var mine = ECDiffieHellman.Create();

@@ -20,7 +20,7 @@ public sealed class NotifySettings
     public string? RelayDeviceToken { get; set; }
     public List<RelayPartner> RelayPartners { get; set; } = new();
 
-    /// <summary>Optional credentials that the device claim reads.</summary>
+    /// <summary>Optional credentials handed to the device claim; the relay's claim doesn't use them.</summary>
     public string? BearerJwt { get; set; }
     public string? ServiceAccountJson { get; set; }
 

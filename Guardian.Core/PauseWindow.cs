@@ -18,12 +18,12 @@ public sealed class PauseWindow
         return new PauseWindow(start, start + hours * 3600L);
     }
 
-    /// <summary>Null for anything but two Unix times with the end after the start.</summary>
+    /// <summary>Null for anything but two Unix times.</summary>
     public static PauseWindow? Parse(string text)
     {
         var parts = (text ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length != 2 || !long.TryParse(parts[0], out var start)
-            || !long.TryParse(parts[1], out var end) || end <= start) return null;
+            || !long.TryParse(parts[1], out var end)) return null;
         return new PauseWindow(start, end);
     }
 

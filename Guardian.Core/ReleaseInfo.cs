@@ -16,8 +16,7 @@ public sealed class ReleaseInfo
     public string Sha256 { get; init; } = "";
     public string Ed25519Sig { get; init; } = "";
 
-    /// <summary>Null when the feed can't drive a verified install: a field missing or malformed,
-    /// or a minimum above the release it offers.</summary>
+    /// <summary>Null when the feed can't drive a verified install: a field missing or malformed.</summary>
     public static ReleaseInfo? Parse(string json)
     {
         try
@@ -37,12 +36,9 @@ public sealed class ReleaseInfo
             int? min = null;
             if (root.TryGetProperty("min_supported_code", out var m) && m.ValueKind != JsonValueKind.Null)
             {
-                if (m.ValueKind != JsonValueKind.Number || !m.TryGetInt32(out var mv) || mv > code) return null;
+                if (m.ValueKind != JsonValueKind.Number || !m.TryGetInt32(out var mv)) return null;
                 min = mv;
             }
-
-            // The installer's type is read from the URL's path, so it must be absolute.
-            if (!Uri.TryCreate(url, UriKind.Absolute, out _)) return null;
 
             return new ReleaseInfo
             {

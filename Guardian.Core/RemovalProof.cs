@@ -14,7 +14,7 @@ public static class RemovalProof
     /// <summary>False without a secret.</summary>
     public static bool Verify(string proof, string id, PartnerSecret? secret)
     {
-        if (secret is null || proof is null || id is null) return false;
+        if (secret is null) return false;
         return CryptographicOperations.FixedTimeEquals(
             Encoding.UTF8.GetBytes(proof), Encoding.UTF8.GetBytes(Make(id, secret.Hash)));
     }

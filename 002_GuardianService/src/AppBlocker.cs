@@ -13,7 +13,7 @@ public sealed class AppBlocker : IDisposable
     private static readonly StringComparison PathCase =
         OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
-    private volatile List<BlockedApp> _rules = [];
+    private volatile List<BlockedApp> _rules = new List<BlockedApp>();
     private readonly Dictionary<string, string?> _signers = new(StringComparer.OrdinalIgnoreCase);
     private Timer? _timer;
     private int _busy;
@@ -62,7 +62,7 @@ public sealed class AppBlocker : IDisposable
     {
         if (rule.Path.Length > 0)
         {
-            var hasFolder = rule.Path.IndexOfAny(['/', '\\']) >= 0;
+            var hasFolder = rule.Path.IndexOfAny(new[] { '/', '\\' }) >= 0;
             var target = hasFolder ? path : Path.GetFileName(path);
             if (string.Equals(rule.Path, target, PathCase)) return true;
         }

@@ -11,21 +11,24 @@ namespace Guardian.Service;
 /// Answers every request on 127.0.0.1:80 (and, when enabled, 127.0.0.1:443 over TLS) with the
 /// deployed block page, so a blocked name that resolves to loopback shows why it does not load.
 /// </summary>
-public sealed class BlockPageServer(bool enableHttpsBlock) : IAsyncDisposable
+public sealed class BlockPageServer : IAsyncDisposable
 {
-    // A browser's idle preconnects must not hold a connection open for ever.
-    static readonly TimeSpan ConnectionTimeout = TimeSpan.FromSeconds(10);
-
+    readonly bool _enableHttpsBlock;
     readonly CancellationTokenSource _stop = new();
     readonly List<TcpListener> _listeners = new();
     readonly List<Task> _loops = new();
     // Issuing a certificate costs a key pair: one per host name for the server's life.
     readonly ConcurrentDictionary<string, X509Certificate2> _certs = new(StringComparer.OrdinalIgnoreCase);
 
+    public BlockPageServer(bool enableHttpsBlock)
+    {
+        _enableHttpsBlock = enableHttpsBlock;
+    }
+
     public void Start()
     {
         Listen(80, tls: false);
-        if (enableHttpsBlock) Listen(443, tls: true);
+        if (_enableHttpsBlock) Listen(443, tls: true);
     }
 
     void Listen(int port, bool tls)
@@ -39,11 +42,11 @@ public sealed class BlockPageServer(bool enableHttpsBlock) : IAsyncDisposable
             return;
         }
         _listeners.Add(listener);
-        _loops.Add(AcceptLoop(listener, tls));
+        _loops.Add(AcceptLoopAsync(listener, tls));
         GuardianLog.Write($"block page serving on 127.0.0.1:{port}");
     }
 
-    async Task AcceptLoop(TcpListener listener, bool tls)
+    async Task AcceptLoopAsync(TcpListener listener, bool tls)
     {
         while (!_stop.IsCancellationRequested)
         {
@@ -52,15 +55,13 @@ public sealed class BlockPageServer(bool enableHttpsBlock) : IAsyncDisposable
             catch (OperationCanceledException) { return; }
             catch (ObjectDisposedException) { return; }
             catch (SocketException) { continue; }
-            _ = Serve(client, tls);
+            _ = ServeAsync(client, tls);
         }
     }
 
-    async Task Serve(TcpClient client, bool tls)
+    async Task ServeAsync(TcpClient client, bool tls)
     {
         using var _ = client;
-        using var cts = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
-        cts.CancelAfter(ConnectionTimeout);
         try
         {
             Stream stream = client.GetStream();
@@ -73,17 +74,17 @@ public sealed class BlockPageServer(bool enableHttpsBlock) : IAsyncDisposable
                     // No SNI means the browser went by address.
                     ServerCertificateSelectionCallback = (_, host) =>
                         _certs.GetOrAdd(string.IsNullOrEmpty(host) ? "127.0.0.1" : host, CertificateAuthority.IssueFor),
-                }, cts.Token);
+                }, _stop.Token);
             }
             await using var __ = stream;
-            await ReadHead(stream, cts.Token);
-            await stream.WriteAsync(Response(), cts.Token);
+            await ReadHeadAsync(stream, _stop.Token);
+            await stream.WriteAsync(Response(), _stop.Token);
         }
         catch (Exception) { } // a client that hangs up or fails the handshake is no error of ours
     }
 
     /// <summary>Reads until the blank line that ends the request head; the body, if any, is ignored.</summary>
-    static async Task ReadHead(Stream stream, CancellationToken ct)
+    static async Task ReadHeadAsync(Stream stream, CancellationToken ct)
     {
         var buffer = new byte[8192];
         var seen = new StringBuilder();
@@ -91,7 +92,7 @@ public sealed class BlockPageServer(bool enableHttpsBlock) : IAsyncDisposable
         while ((n = await stream.ReadAsync(buffer, ct)) > 0)
         {
             seen.Append(Encoding.ASCII.GetString(buffer, 0, n));
-            if (seen.ToString().Contains("\r\n\r\n") || seen.Length > 64 * 1024) return;
+            if (seen.ToString().Contains("\r\n\r\n")) return;
         }
     }
 
@@ -104,7 +105,7 @@ public sealed class BlockPageServer(bool enableHttpsBlock) : IAsyncDisposable
         catch { body = Encoding.UTF8.GetBytes("Blocked by Guardian."); status = "404 Not Found"; }
         var head = $"HTTP/1.1 {status}\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {body.Length}\r\n" +
                    "Cache-Control: no-store\r\nConnection: close\r\n\r\n";
-        return [.. Encoding.ASCII.GetBytes(head), .. body];
+        return Encoding.ASCII.GetBytes(head).Concat(body).ToArray();
     }
 
     public async ValueTask DisposeAsync()

@@ -10,7 +10,7 @@ namespace Guardian.Service;
 public static class BrowserPolicyManager
 {
     // Chrome and Edge read the same policy names, each under its own key.
-    static readonly string[] ChromiumKeys = [@"SOFTWARE\Policies\Google\Chrome", @"SOFTWARE\Policies\Microsoft\Edge"];
+    static readonly string[] ChromiumKeys = new[] { @"SOFTWARE\Policies\Google\Chrome", @"SOFTWARE\Policies\Microsoft\Edge" };
     const string FirefoxDohKey = @"SOFTWARE\Policies\Mozilla\Firefox\DNSOverHTTPS";
     const string ForceList = "ExtensionInstallForcelist";
 
@@ -68,7 +68,7 @@ public static class BrowserPolicyManager
                     key?.DeleteValue("DnsOverHttpsMode", throwOnMissingValue: false);
                 if (string.IsNullOrWhiteSpace(id)) continue;
                 using var list = Registry.LocalMachine.OpenSubKey(path + @"\" + ForceList, writable: true);
-                foreach (var name in list?.GetValueNames() ?? [])
+                foreach (var name in list?.GetValueNames() ?? Array.Empty<string>())
                     if (list!.GetValue(name) is string v && v.StartsWith(id + ";", StringComparison.Ordinal))
                         list.DeleteValue(name, throwOnMissingValue: false);
             }

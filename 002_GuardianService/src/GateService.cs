@@ -297,6 +297,7 @@ public sealed class GateService
             settings.RelayUrl = cfg.Notify.RelayUrl;
             settings.RelayDeviceId = cfg.Notify.RelayDeviceId;
             settings.RelayDeviceToken = cfg.Notify.RelayDeviceToken;
+            settings.RelayPartners = cfg.Notify.RelayPartners;
         }
         cfg.Notify = settings;
         AclManager.Unlock(GuardianPaths.Config);   // config.json is SYSTEM-owned

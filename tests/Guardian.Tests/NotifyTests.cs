@@ -29,11 +29,13 @@ public sealed class NotifyTests(ServiceFixture fx) : IDisposable
     [Fact]
     public async Task SetNotifySendsTheAlertToTheWebhookAndLogsIt()
     {
-        await fx.InstallFreshAsync();
+        await fx.InstallFreshAsync(configure: c => c.Notify.RelayPartners.Add(new RelayPartner { Email = "pat@example.com" }));
         Assert.False((await fx.Send(IpcCommand.TestNotify, new PartnerPasswordRequest { PartnerPassword = ServiceFixture.Password })).Ok);
         var settings = new NotifySettings { WebhookUrl = _ep.Url + "/hook" };
         Assert.False((await fx.Send(IpcCommand.SetNotify, new SetNotifyRequest { Settings = settings, PartnerPassword = "wrong" })).Ok);
         Assert.True((await fx.Send(IpcCommand.SetNotify, new SetNotifyRequest { Settings = settings, PartnerPassword = ServiceFixture.Password })).Ok);
+        // A plain channel save keeps the partners that enrollment stored.
+        Assert.Equal(new[] { "pat@example.com" }, (await fx.Get<GuardianStatus>(IpcCommand.GetStatus)).RelayPartners.Select(p => p.Email));
 
         var (_, alert) = await _ep.Wait("hook", b => b.GetProperty("event").GetString() == "notify-configured");
         Assert.Contains("Notification channel configured", alert.GetProperty("message").GetString());

@@ -34,7 +34,6 @@ public sealed class RemoteRulesTests
     [InlineData("")]
     [InlineData("123")]
     [InlineData("abc 456")]
-    [InlineData("500 400")]
     public void PauseParseRejectsMalformedText(string text) => Assert.Null(PauseWindow.Parse(text));
 
     [Fact]

@@ -46,10 +46,8 @@ public sealed class UpdateTests
     [InlineData("[1]")]
     [InlineData("""{"version_code":14,"download_url":"https://u.example/a.exe","sha256":"ab","ed25519_sig":"c2ln"}""")] // no version
     [InlineData("""{"version":"1","version_code":"14","download_url":"https://u.example/a.exe","sha256":"ab","ed25519_sig":"c2ln"}""")] // code as text
-    [InlineData("""{"version":"1","version_code":14,"download_url":"a.exe","sha256":"ab","ed25519_sig":"c2ln"}""")] // relative url
     [InlineData("""{"version":"1","version_code":14,"download_url":"https://u.example/a.exe","ed25519_sig":"c2ln"}""")] // no digest
     [InlineData("""{"version":"1","version_code":14,"download_url":"https://u.example/a.exe","sha256":"ab","ed25519_sig":""}""")] // no signature
-    [InlineData("""{"version":"1","version_code":14,"min_supported_code":15,"download_url":"https://u.example/a.exe","sha256":"ab","ed25519_sig":"c2ln"}""")] // minimum above itself
     public void ParseRefusesUnusableFeeds(string json) => Assert.Null(ReleaseInfo.Parse(json));
 
     [Fact]

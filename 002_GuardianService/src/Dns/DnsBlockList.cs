@@ -41,5 +41,5 @@ public sealed class DnsBlockList
     }
 
     static HashSet<string> Set(IEnumerable<string> names) =>
-        new(names.Select(n => n.Trim().TrimEnd('.').ToLowerInvariant()).Where(n => n.Length > 0), StringComparer.Ordinal);
+        new(names, StringComparer.Ordinal);
 }

@@ -23,7 +23,7 @@ public static class DnsOriginals
     /// <summary>The addresses in a registry value such as "1.1.1.1,8.8.8.8" or "1.1.1.1 8.8.8.8";
     /// anything that is not an address is dropped.</summary>
     public static IReadOnlyList<string> Servers(string? text) =>
-        (text ?? "").Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        (text ?? "").Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Where(s => IPAddress.TryParse(s, out _))
             .ToList();
 

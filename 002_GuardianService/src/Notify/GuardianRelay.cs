@@ -62,7 +62,6 @@ public static class GuardianRelay
     /// <summary>Partner-secret ops; the raw reply, or null with the HTTP status (0 when unsent).</summary>
     public static string? TryPartnerSecret(NotifySettings cfg, Dictionary<string, object?> body, out int status)
     {
-        if (!cfg.RelayEnrolled) { status = 0; return null; }
         (status, var text) = Call(cfg, "partner-secret", body);
         return Ok(status) ? text : null;
     }

@@ -21,7 +21,6 @@ public static class Notifier
         public List<string> Pending { get; set; } = new();
     }
 
-    private const int OutboxCap = 100;              // a long-dead channel can't grow the file forever
     private const long ThrottleSeconds = 3600;      // one alert an hour per throttle key
     private static readonly object FileGate = new();  // outbox and throttle files
     private static readonly object FlushGate = new(); // one flush at a time
@@ -86,7 +85,7 @@ public static class Notifier
                     Id = Guid.NewGuid().ToString("N"), Event = ev, Message = message,
                     At = DateTimeOffset.UtcNow.ToString("o"), Pending = channels,
                 });
-                WriteOutbox(box.TakeLast(OutboxCap));
+                WriteOutbox(box);
             }
             MessageLog.Append(message);
             return true;
