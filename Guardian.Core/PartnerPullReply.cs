@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 namespace Guardian.Core;
 
@@ -24,7 +23,7 @@ public sealed class PartnerPullReply
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) return new PartnerPullReply();
             var digest = RelayJson.Str(root, "digest");
-            var wellFormed = digest is not null && Regex.IsMatch(digest, "^[0-9a-f]{64}$");
+            var wellFormed = PartnerSecret.IsHash(digest);
             int? delay = root.TryGetProperty("delay_hours", out var d) && d.ValueKind == JsonValueKind.Number
                 && d.TryGetInt32(out var n) && n is >= 1 and <= 168 ? n : null;
             var ready = root.TryGetProperty("ready", out var r) && r.ValueKind == JsonValueKind.True && wellFormed;

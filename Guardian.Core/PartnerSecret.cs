@@ -36,9 +36,12 @@ public sealed class PartnerSecret
     public static PartnerSecret? FromFileContents(string text)
     {
         var parts = text.Trim().Split(':');
-        if (parts.Length != 2 || parts[0].Length == 0 || !Regex.IsMatch(parts[1], "^[0-9a-f]{64}$")) return null;
+        if (parts.Length != 2 || parts[0].Length == 0 || !IsHash(parts[1])) return null;
         return new PartnerSecret(parts[0], parts[1]);
     }
+
+    /// <summary>The hash's form: 64 lowercase hex characters.</summary>
+    public static bool IsHash(string? text) => text is not null && Regex.IsMatch(text, "^[0-9a-f]{64}$");
 
     public bool Verify(string attempt)
         => CryptographicOperations.FixedTimeEquals(
