@@ -72,10 +72,11 @@ public sealed class EnforcementEngine
             if (_dns is not null) _dns.Paused = pausedNow;
 
             // A remote mode setting overrides the configured one. In dns mode the hosts block is
-            // cleared while the filter works, and restored when the filter falls back.
+            // cleared only while the filter is on; until it first comes on, or after it falls
+            // back, the hosts block stays.
             var mode = EffectiveMode(config);
             var filterState = ApplyDnsFilter(mode, config);
-            if (mode == EngineMode.Hosts || filterState == "fallback")
+            if (mode == EngineMode.Hosts || filterState != "on")
             {
                 changed |= ApplyHosts(custom, mode == EngineMode.Hosts ? (IReadOnlyList<string>)customFw : Array.Empty<string>(), safeSearch);
             }

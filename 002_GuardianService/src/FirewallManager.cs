@@ -30,7 +30,7 @@ public static partial class FirewallManager
         // re-applying never stacks duplicates under the same name.
         Remove();
         if (plan.EncryptedOnly.Count == 0) return false;
-        bool ok = false;
+        bool ok = false, all = true;
         // Encrypted-DNS servers: block the HTTPS and DNS-over-TLS ports.
         foreach (var chunk in Chunk(plan.EncryptedOnly.ToList(), 200))
         {
@@ -40,9 +40,11 @@ public static partial class FirewallManager
                 int code = Netsh("advfirewall", "firewall", "add", "rule", $"name={RuleName}",
                                  "dir=out", "action=block", $"protocol={proto}",
                                  "remoteport=443,853", $"remoteip={ips}");
-                // Success means at least one rule was added; the stamp is then written even if
-                // other chunks failed.
+                // Success means at least one rule was added. The stamp carries the signature only
+                // when every chunk was, so a failed one is added again on the next pass; a
+                // partial stamp still lets a pause remove what was added.
                 ok |= code == 0;
+                all &= code == 0;
             }
         }
         // These servers are blocked for all traffic, on every port.
@@ -52,6 +54,7 @@ public static partial class FirewallManager
                              "dir=out", "action=block", "protocol=any",
                              $"remoteip={string.Join(",", chunk)}");
             ok |= code == 0;
+            all &= code == 0;
         }
         if (ok)
         {
@@ -59,7 +62,7 @@ public static partial class FirewallManager
             // encrypted-only minus 117 all-traffic leaves plain DNS open to 3.
             var courtesy = plan.EncryptedOnly.Count - plan.AllTraffic.Count;
             GuardianLog.Write($"encrypted-DNS firewall rules applied ({plan.EncryptedOnly.Count} servers; plain DNS allowed to {courtesy} this PC uses)");
-            try { File.WriteAllText(AppliedStamp, plan.Signature); } catch { }
+            try { File.WriteAllText(AppliedStamp, all ? plan.Signature : ""); } catch { }
         }
         return ok;
     }

@@ -269,8 +269,12 @@ public sealed class GateService
 
     public bool SafeSearchEnabled() => GuardianConfig.Load().SafeSearch;
 
-    public (bool ok, string? error) SetYouTubeComments(bool on)
+    // Comments on lifts forced restricted mode, a weakening, so it needs the partner password;
+    // switching them off does not.
+    public (bool ok, string? error) SetYouTubeComments(bool on, string partnerPassword)
     {
+        if (on && !VerifyPartner(partnerPassword ?? ""))
+            return (false, "turning YouTube comments on needs the partner password");
         var changed = false;
         GuardianConfig.Update(c =>
         {

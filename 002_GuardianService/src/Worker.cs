@@ -71,7 +71,13 @@ public sealed class Worker : BackgroundService
                         (GateService.PasswordPending() || GateService.KeyConfirmOwed()))
                         _gate.PartnerPullAsync();                   // fire-and-forget
                     _gate.RemovalPullAsync();                       // fire-and-forget; throttled + marker-gated
-                    _engine.Apply();
+                    // An Apply that fails is logged on its own, so the rest of the tick still runs.
+                    try { _engine.Apply(); }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "watchdog apply failed");
+                        GuardianLog.Write($"watchdog apply failed: {ex.Message}");
+                    }
                     // 15 ticks is 120 s between re-arms.
                     if (_tick % SelfDefenseEveryTicks == 0)
                         SelfDefense.EnsureArmed();
@@ -206,6 +212,9 @@ public sealed class Worker : BackgroundService
                 Notifier.NotifySync("service-stopped", "Guardian service was stopped (not via the authorized unlock path).");
         }
         catch { }
+        // The loop is cancelled and awaited first, so no timer-driven Apply runs during teardown
+        // and engages the DNS redirect again after Restore.
+        await base.StopAsync(cancellationToken);
         // Watchers go first so a watch-triggered Apply cannot run while the blocker, proxy and
         // redirect are being torn down.
         foreach (var w in _watchers) w.Dispose();
@@ -216,7 +225,5 @@ public sealed class Worker : BackgroundService
         await _dnsProxy.DisposeAsync();
         if (_blockServer != null)
             await _blockServer.DisposeAsync();
-        // The base call comes last, so ExecuteAsync is only cancelled after teardown is done.
-        await base.StopAsync(cancellationToken);
     }
 }

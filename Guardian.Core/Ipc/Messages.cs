@@ -71,6 +71,7 @@ public sealed class SetAdBlockRequest
 public sealed class SetYouTubeCommentsRequest
 {
     public bool On { get; set; }
+    public string PartnerPassword { get; set; } = "";
 }
 
 public sealed class SetSafeSearchRequest

@@ -116,6 +116,8 @@ public sealed class GateTests(ServiceFixture fx)
         await fx.InstallFreshAsync();
         Assert.True((await fx.Send(IpcCommand.SetMode, new SetModeRequest { Mode = GuardianMode.HonorGuard })).Ok);
         Assert.True((await fx.Send(IpcCommand.SetYouTubeComments, new SetYouTubeCommentsRequest { On = false })).Ok);
+        var comments = await fx.Send(IpcCommand.SetYouTubeComments, new SetYouTubeCommentsRequest { On = true, PartnerPassword = "nope" });
+        Assert.Contains("needs the partner password", comments.Error);
         Assert.True((await fx.Send(IpcCommand.SetAdBlock, new SetAdBlockRequest { Enabled = true })).Ok);
         var off = await fx.Send(IpcCommand.SetSafeSearch, new SetSafeSearchRequest { Enabled = false, PartnerPassword = "nope" });
         Assert.Contains("needs the partner password", off.Error);
@@ -129,6 +131,7 @@ public sealed class GateTests(ServiceFixture fx)
         Assert.False((await fx.Get<GuardianStatus>(IpcCommand.GetStatus)).SafeSearchEnabled);
         // Turning it back on is never gated.
         Assert.True((await fx.Send(IpcCommand.SetSafeSearch, new SetSafeSearchRequest { Enabled = true })).Ok);
+        Assert.True((await fx.Send(IpcCommand.SetYouTubeComments, new SetYouTubeCommentsRequest { On = true, PartnerPassword = Pw })).Ok);
     }
 
     [Fact]

@@ -54,6 +54,16 @@ public sealed class IpcTests(ServiceFixture fx)
         Assert.Contains("\"error\":\"" + reason, line);
     }
 
+    [Fact]
+    public async Task AClientThatSendsNothingDoesNotHoldUpTheNext()
+    {
+        using var idle = new NamedPipeClientStream(".", Protocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await idle.ConnectAsync(5000);
+        var ping = fx.Send(IpcCommand.Ping);
+        Assert.Same(ping, await Task.WhenAny(ping, Task.Delay(TimeSpan.FromSeconds(20))));
+        Assert.True((await ping).Ok);
+    }
+
     private static async Task<string> RawAsync(string request)
     {
         using var pipe = new NamedPipeClientStream(".", Protocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);

@@ -158,6 +158,7 @@ public static class DnsClientRedirector
         }
 
         var all = NetworkInterface.GetAllNetworkInterfaces();
+        var restored = true;
 
         foreach (var o in originals)
         {
@@ -165,33 +166,45 @@ public static class DnsClientRedirector
             var nic = all.FirstOrDefault(n => string.Equals(n.Id, o.Id, StringComparison.OrdinalIgnoreCase));
             var name = nic?.Name ?? o.Name;
 
-            SetServers("ipv4", name, o.V4);
-            SetServers("ipv6", name, o.V6);
+            // Both families are tried even when the first fails. An adapter without IPv6 was never
+            // pointed at ::1, so netsh failing on that family there loses nothing.
+            var v4 = SetServers("ipv4", name, o.V4);
+            var v6 = SetServers("ipv6", name, o.V6) || nic?.Supports(NetworkInterfaceComponent.IPv6) == false;
+            if (!(v4 && v6))
+            {
+                restored = false;
+                GuardianLog.Write($"DNS restore on '{name}' failed; its settings stay remembered");
+                continue;
+            }
 
             GuardianLog.Write($"DNS restored on '{name}' ({(o.WasAutomatic ? "automatic" : "set by hand: " + string.Join(", ", o.V4.Concat(o.V6)))})");
         }
 
-        // The remembered settings are deleted only after every adapter has been set back.
-        TryDelete(GuardianPaths.DnsOriginal);
-        TryDelete(GuardianPaths.RedirectedNics);
+        // The remembered settings are deleted only after every adapter has been set back; a
+        // failed netsh keeps them for the next try.
+        if (restored)
+        {
+            TryDelete(GuardianPaths.DnsOriginal);
+            TryDelete(GuardianPaths.RedirectedNics);
+        }
         FlushDns();
     }
 
     /// <summary>dhcp when that is what it was, otherwise put back what it had.</summary>
-    static void SetServers(string family, string name, IReadOnlyList<string> servers)
+    static bool SetServers(string family, string name, IReadOnlyList<string> servers)
     {
         // An empty list means the adapter got its DNS servers automatically.
         if (servers.Count == 0)
         {
-            Netsh("interface", family, "set", "dnsservers", $"name={name}", "dhcp");
-            return;
+            return Netsh("interface", family, "set", "dnsservers", $"name={name}", "dhcp");
         }
 
-        Netsh("interface", family, "set", "dnsservers", $"name={name}", "static", servers[0], "primary", "validate=no");
+        var ok = Netsh("interface", family, "set", "dnsservers", $"name={name}", "static", servers[0], "primary", "validate=no");
         // netsh indexes start at 1, and the primary is index 1. So servers[1] goes in at index 2,
         // servers[2] at index 3, and so on.
         for (var i = 1; i < servers.Count; i++)
-            Netsh("interface", family, "add", "dnsservers", $"name={name}", servers[i], $"index={i + 1}", "validate=no");
+            ok &= Netsh("interface", family, "add", "dnsservers", $"name={name}", servers[i], $"index={i + 1}", "validate=no");
+        return ok;
     }
 
     static IEnumerable<NetworkInterface> EligibleNics() => NetworkInterface.GetAllNetworkInterfaces()
@@ -260,7 +273,8 @@ public static class DnsClientRedirector
         catch { }
     }
 
-    static void Netsh(params string[] args)
+    /// <summary>True when netsh ran and exited with 0.</summary>
+    static bool Netsh(params string[] args)
     {
         try
         {
@@ -270,8 +284,8 @@ public static class DnsClientRedirector
             // Output is read before waiting, so netsh cannot stall on a full output pipe while we
             // wait for it.
             p?.StandardOutput.ReadToEnd();
-            p?.WaitForExit(15000);
+            return p is not null && p.WaitForExit(15000) && p.ExitCode == 0;
         }
-        catch (Exception ex) { GuardianLog.Write($"netsh dns failed: {ex.Message}"); }
+        catch (Exception ex) { GuardianLog.Write($"netsh dns failed: {ex.Message}"); return false; }
     }
 }

@@ -59,11 +59,12 @@ public sealed class PipeServer
             PipeAccessRights.FullControl, AccessControlType.Allow));
         sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
             PipeAccessRights.FullControl, AccessControlType.Allow));
-        // Authenticated users get read/write but not FullControl or ChangePermissions, so they can
-        // talk to the pipe but cannot alter its ACL. Access to protected commands is decided per
-        // request by the partner password checks in GateService, not by this ACL.
+        // Authenticated users get read/write but not FullControl, ChangePermissions or
+        // CreateNewInstance, so they can talk to the pipe but cannot alter its ACL or serve an
+        // instance of their own beside ours. Access to protected commands is decided per request
+        // by the partner password checks in GateService, not by this ACL.
         sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
-            PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadAttributes
+            PipeAccessRights.ReadWrite | PipeAccessRights.ReadAttributes
                 | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes
                 | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions, AccessControlType.Allow));
 
@@ -95,7 +96,13 @@ public sealed class PipeServer
         // response reach the client without an explicit Flush before disposal.
         using var writer = new StreamWriter(server, new UTF8Encoding(false), 64 * 1024, leaveOpen: true) { AutoFlush = true };
 
-        var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
+        // The clients send their line as soon as they connect; one that sends none within five
+        // seconds is dropped, so it cannot hold up every other client of this serial loop.
+        using var read = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        read.CancelAfter(TimeSpan.FromSeconds(5));
+        string? line;
+        try { line = await reader.ReadLineAsync(read.Token).ConfigureAwait(false); }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return; }
         // Null means the client disconnected without sending a line; no response is written.
         if (line is null) return;
 
@@ -199,7 +206,7 @@ public sealed class PipeServer
             case IpcCommand.SetYouTubeComments:
             {
                 var p = Payload<SetYouTubeCommentsRequest>(req);
-                var (ok, err) = _gate.SetYouTubeComments(p.On);
+                var (ok, err) = _gate.SetYouTubeComments(p.On, p.PartnerPassword);
                 return ok ? IpcResponse.Success() : IpcResponse.Fail(err);
             }
 
