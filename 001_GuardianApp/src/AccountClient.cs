@@ -268,8 +268,8 @@ public sealed class AccountClient
     private async Task<JsonNode?> RestAsync(HttpMethod method, string path, JsonNode? body = null, string? prefer = null)
     {
         var token = await ValidAccessTokenAsync();
-        // No usable token means null rather than an exception. Callers treat null like an empty
-        // result.
+        // No usable token means null rather than an exception. Readers treat null like an empty
+        // result; writers count it as a failure, since nothing was sent.
         if (token is null) return null;
 
         using var req = new HttpRequestMessage(method, RestUrl + path);
@@ -563,13 +563,13 @@ public sealed class AccountClient
                 "/devices?id=eq." + _selectedDevice + "&select=owner_id") as JsonArray;
             // If the device lookup returns nothing, the message is posted with the partner role.
             var owner = (string?)dev?.FirstOrDefault()?["owner_id"] == s.UserId;
-            await RestAsync(HttpMethod.Post, "/messages", new JsonObject
+            _ = await RestAsync(HttpMethod.Post, "/messages", new JsonObject
             {
                 ["device_id"] = _selectedDevice,
                 ["author_id"] = s.UserId,
                 ["author_role"] = owner ? "owner" : "partner",
                 ["body"] = body,
-            }, prefer: "return=representation");
+            }, prefer: "return=representation") ?? throw new HttpRequestException("no access token");
             return null;
         }
         catch { return "Couldn't send that message. Your protection is unaffected."; }
@@ -589,13 +589,13 @@ public sealed class AccountClient
         if (body.Length == 0 || body.Length > 4000) return "Nothing to send.";
         try
         {
-            await RestAsync(HttpMethod.Post, "/messages", new JsonObject
+            _ = await RestAsync(HttpMethod.Post, "/messages", new JsonObject
             {
                 ["owner_id"] = s.UserId,
                 ["author_id"] = s.UserId,
                 ["author_role"] = "owner",
                 ["body"] = body,
-            }, prefer: "return=representation");
+            }, prefer: "return=representation") ?? throw new HttpRequestException("no access token");
             return null;
         }
         catch { return "That didn't send. Try again, or copy it and send it another way."; }
@@ -643,9 +643,9 @@ public sealed class AccountClient
         try
         {
             // Every machine this user owns, in one update.
-            await RestAsync(HttpMethod.Patch,
+            _ = await RestAsync(HttpMethod.Patch,
                 "/devices?owner_id=eq." + s.UserId,
-                new JsonObject { ["share_reports_with_circle"] = on });
+                new JsonObject { ["share_reports_with_circle"] = on }) ?? throw new HttpRequestException("no access token");
             return null;
         }
         catch { return "Couldn't save that setting. Nothing else changed."; }

@@ -350,15 +350,23 @@ public partial class MainWindow : Window
         // No RunAsync here: the generic result-discarding path would lose the one
         // status this action has to report — that the password was wrong, so no
         // cooling-off window was started. Say so explicitly.
-        var (ok, state, error) = await _client.SendAsync<UnlockState>(
-            IpcCommand.RequestUnlock, new PartnerPasswordRequest { PartnerPassword = PartnerPw.Password });
-        if (!ok) { Show("Error: " + error); return; }
-        // The service answers a wrong password with ok and Phase None rather than an error. So
-        // None here means no cooling-off window was started, not that the call failed.
-        Show(state.Phase == Guardian.Core.UnlockPhase.None
-            ? "Incorrect password — no unlock started."
-            : $"Unlock requested. {state.MinutesRemaining} min until uninstall is permitted.");
-        await RefreshAsync();
+        // An unreachable service throws, as in RunAsync; an ok reply without a body is an error.
+        try
+        {
+            var (ok, state, error) = await _client.SendAsync<UnlockState>(
+                IpcCommand.RequestUnlock, new PartnerPasswordRequest { PartnerPassword = PartnerPw.Password });
+            if (!ok || state is null) { Show("Error: " + (error ?? "no reply from the service")); return; }
+            // The service answers a wrong password with ok and Phase None rather than an error. So
+            // None here means no cooling-off window was started, not that the call failed.
+            Show(state.Phase == Guardian.Core.UnlockPhase.None
+                ? "Incorrect password — no unlock started."
+                : $"Unlock requested. {state.MinutesRemaining} min until uninstall is permitted.");
+            await RefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            Show("Error: " + ex.Message);
+        }
     }
 
     private async void OnCancelUnlock(object s, RoutedEventArgs e)

@@ -194,10 +194,12 @@ public sealed class UiBridge
                 Reply(id, true, ToElement(AccountClient.Shared.StatusJson()));
                 break;
             case "account.claim":
-                // Trying again from the circle screen.
-                await ClaimThisDeviceAsync();
-                Reply(id, true);
+            {
+                // Trying again from the circle screen; the page hears whether the claim took.
+                var (claimed, claimError) = await ClaimThisDeviceAsync();
+                Reply(id, claimed, error: claimError);
                 break;
+            }
             case "account.guardians":
             {
                 // The guardians card's list. Its own id before the await, same rule as every
@@ -328,26 +330,28 @@ public sealed class UiBridge
     /// Claims this machine for the signed-in account through the protection service - silent
     /// when there's no valid login token. Failures are logged, never thrown.
     /// </summary>
-    private async Task ClaimThisDeviceAsync()
+    private async Task<(bool ok, string? error)> ClaimThisDeviceAsync()
     {
         try
         {
             var userToken = await AccountClient.Shared.ValidAccessTokenAsync();
-            // No token means no signed-in session, so the claim is skipped without reporting
-            // anything.
+            // No token means no signed-in session, so the claim is skipped and reported as not
+            // made.
             if (userToken is null)
             {
-                return;
+                return (false, "Sign in first.");
             }
 
-            await _pipe.SendAsync(
+            var reply = await _pipe.SendAsync(
                 IpcCommand.ClaimDevice,
                 JsonSerializer.SerializeToElement(
                     new ClaimDeviceRequest { UserToken = userToken }, IpcJson.Options));
+            return (reply.Ok, reply.Error);
         }
         catch (Exception ex)
         {
             App.Log("UiBridge.Claim", ex);
+            return (false, ex.Message);
         }
     }
 
