@@ -5,7 +5,7 @@ namespace Guardian.Core.Ipc;
 
 public static class Protocol
 {
-    /// <summary>The pipe both programs open; PipeServer passes the same literal.</summary>
+    /// <summary>The pipe both programs open: the service's PipeServer and the app's PipeClient.</summary>
     public const string PipeName = "app.bradeno.guardian.pipe";
 }
 

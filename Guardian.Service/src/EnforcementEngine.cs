@@ -52,8 +52,8 @@ public sealed class EnforcementEngine
             content.AddRange(BypassTools.Domains);
 
             var adListOn = AdBlockEnabled();
-            var curated = adListOn ? ReadLinesNormalized(GuardianPaths.AdList) : Enumerable.Empty<string>();
-            var layers  = BlocklistMath.ComputeLayers(content, exceptions, curated, adListOn);
+            var adList = adListOn ? ReadLinesNormalized(GuardianPaths.AdList) : Enumerable.Empty<string>();
+            var layers  = BlocklistMath.ComputeLayers(content, exceptions, adList, adListOn);
             var custom   = layers.CustomContent;
             var customFw = layers.CustomFirewall;
 
@@ -78,7 +78,7 @@ public sealed class EnforcementEngine
             var filterState = ApplyDnsFilter(mode, config);
             if (mode == EngineMode.Hosts || filterState != "on")
             {
-                changed |= ApplyHosts(custom, mode == EngineMode.Hosts ? (IReadOnlyList<string>)customFw : Array.Empty<string>(), safeSearch);
+                changed |= ApplyHosts(custom, mode == EngineMode.Hosts ? customFw : Array.Empty<string>(), safeSearch);
             }
             else
             {
@@ -319,8 +319,8 @@ public sealed class EnforcementEngine
         }
         foreach (var entry in safeSearch)
         {
-            if (entry.V4 != null) sb.Append((object)entry.V4).Append(' ').Append(entry.Host).Append("\r\n");
-            if (entry.V6 != null) sb.Append((object)entry.V6).Append(' ').Append(entry.Host).Append("\r\n");
+            if (entry.V4 != null) sb.Append(entry.V4).Append(' ').Append(entry.Host).Append("\r\n");
+            if (entry.V6 != null) sb.Append(entry.V6).Append(' ').Append(entry.Host).Append("\r\n");
         }
         sb.Append(HostsEndMarker).Append("\r\n");
 

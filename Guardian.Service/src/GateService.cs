@@ -371,20 +371,19 @@ public sealed class GateService
         // password.
         var normalized = DomainNormalizer.NormalizeUserEntry(domain);
         if (normalized is null) return (false, "that doesn't look like a website address");
-        var result = await GuardianRelay.ReportSiteAsync(GuardianConfig.Load().Notify, normalized,
-            Core.SiteReportGate.CleanNote(note ?? ""), "windows");
-        return result;
+        return await GuardianRelay.ReportSiteAsync(GuardianConfig.Load().Notify, normalized,
+            SiteReportGate.CleanNote(note ?? ""), "windows");
     }
 
     // MARK: message log
 
     public MessageLogResult ListMessages() => new() { Messages = MessageLog.Read() };
 
-    public (bool ok, string? error) ChangePartnerPassword(string current, string @new)
+    public (bool ok, string? error) ChangePartnerPassword(string current, string newPassword)
     {
         if (!VerifyPartner(current)) return (false, "incorrect current password");
-        if (string.IsNullOrEmpty(@new)) return (false, "empty password not allowed");
-        var secret = PartnerSecret.Make(@new, LoadSecret()?.Salt);
+        if (string.IsNullOrEmpty(newPassword)) return (false, "empty password not allowed");
+        var secret = PartnerSecret.Make(newPassword, LoadSecret()?.Salt);
         AclManager.Unlock(GuardianPaths.PartnerHash);        // hash is SYSTEM-owned
         File.WriteAllText(GuardianPaths.PartnerHash, secret.FileContents + "\n");
         AclManager.Lock(GuardianPaths.PartnerHash);
@@ -557,7 +556,7 @@ public sealed class GateService
     public GuardianStatus Status()
     {
         var config = GuardianConfig.Load();
-        var status = new GuardianStatus
+        return new GuardianStatus
         {
             Installed = IsInstalled(),
             Version = "1.0",
@@ -599,7 +598,6 @@ public sealed class GateService
             RelayPartners = config.Notify.RelayPartners,
             Unlock = UnlockStatus(),
         };
-        return status;
     }
 
     private static bool HostsContainsBlock()
@@ -755,7 +753,7 @@ public sealed class GateService
         if (!File.Exists(GuardianPaths.PartnerHash)) return;
         var cfg = GuardianConfig.Load().Notify;
         if (!cfg.RelayEnrolled) return;
-        var state = Core.RemovalRequestInfo.FromState(
+        var state = RemovalRequestInfo.FromState(
             ReadTrim(GuardianPaths.RemovalState), DateTimeOffset.UtcNow);
         var inflight = state?.InFlight ?? false;
         var due = RemovalDue;               // a heartbeat named the moment: act now
@@ -772,7 +770,7 @@ public sealed class GateService
             string? err = null;
             var raw = await Task.Run(() => GuardianRelay.TryRemoval(cfg, new() { ["op"] = "poll" }, out err));
             if (raw is null) return;        // transport trouble; the next beat retries
-            var approved = Core.ApprovedRequest.FromPoll(raw);
+            var approved = ApprovedRequest.FromPoll(raw);
             if (approved is null)
             {
                 if (inflight) await RemovalStateSyncAsync();   // lapsed/denied: show the idle card
@@ -785,7 +783,7 @@ public sealed class GateService
             {
                 // Already applied (an acknowledgement that didn't get through, or a second
                 // guardian approving): just close it out.
-                await Ack(cfg, approved.Id, "applied", "already applied on this device");
+                await AckAsync(cfg, approved.Id, "applied", "already applied on this device");
                 await RemovalStateSyncAsync();
                 return;
             }
@@ -797,7 +795,7 @@ public sealed class GateService
             // Defence in depth: the relay forwarded this, but the DEVICE still proves that a
             // guardian asked, against its own stored secret.
             string result, detail;
-            if (!Core.RemovalProof.Verify(approved.Proof, approved.Id, LoadSecret()))
+            if (!RemovalProof.Verify(approved.Proof, approved.Id, LoadSecret()))
                 (result, detail) = ("rejected", "proof did not verify");
             else if (approved.Kind == "disable")
             {
@@ -843,7 +841,7 @@ public sealed class GateService
             GuardianLog.Write($"removal request {approved.Id} ({approved.Kind}): {result}");
             await RemovalStateSyncAsync();
             // The acted-on mark above stops any retry.
-            var acked = await Ack(cfg, approved.Id, result, detail);
+            var acked = await AckAsync(cfg, approved.Id, result, detail);
             if (!acked) GuardianLog.Write("could not report the result; will not retry (already acted)");
         }
         catch (Exception e)
@@ -856,7 +854,7 @@ public sealed class GateService
         }
     }
 
-    private static async Task<bool> Ack(NotifySettings cfg, string id, string result, string detail)
+    private static async Task<bool> AckAsync(NotifySettings cfg, string id, string result, string detail)
     {
         string? err = null;
         var raw = await Task.Run(() => GuardianRelay.TryRemoval(cfg, new()
@@ -896,7 +894,7 @@ public sealed class GateService
                 new() { ["op"] = "pull" }));
             if (raw is null) return;   // transport trouble; the next poll tries again
 
-            var reply = Core.PartnerPullReply.Parse(raw);
+            var reply = PartnerPullReply.Parse(raw);
             // The guardian may allow local password entry; the end time is stored locally.
             if (reply.LocalEntryUntil is { } until && ReadTrim(GuardianPaths.PartnerLocalOk) != until)
             {
@@ -994,7 +992,7 @@ public sealed class GateService
         if (state is null || string.IsNullOrEmpty(state.PrivateKey))
         {
             // First request, or one after the private key was dropped: a fresh key pair.
-            var pair = Core.KeyTransfer.MakeKeyPair();
+            var pair = KeyTransfer.MakeKeyPair();
             state = new TransferState(pair.PublicKey, pair.PrivateKey, null, false);
             SaveTransfer(state);
         }
@@ -1035,7 +1033,7 @@ public sealed class GateService
             if (string.IsNullOrEmpty(requestId) || string.IsNullOrEmpty(sealedBox)) return false;
 
             string opened;
-            try { opened = Core.KeyTransfer.Open(state.PrivateKey, sealedBox, requestId); }
+            try { opened = KeyTransfer.Open(state.PrivateKey, sealedBox, requestId); }
             catch (Exception e)
             {
                 // Wrong key or an edited box: forget the request and ask again.
@@ -1043,7 +1041,7 @@ public sealed class GateService
                 SaveTransfer(state with { RequestedAt = null });
                 return false;
             }
-            if (Core.KeyTransfer.ParseLine(opened) is not (var salt, var hash))
+            if (KeyTransfer.ParseLine(opened) is not (var salt, var hash))
             {
                 GuardianLog.Write("the sealed box held something other than a password line; ignoring it");
                 SaveTransfer(state with { RequestedAt = null });
@@ -1120,8 +1118,8 @@ public sealed class GateService
             try
             {
                 var text = await _http.GetStringAsync(RetractedUrl);
-                var lines = Core.DomainNormalizer.NormalizeHostsLines(text.Split('\n'));
-                var parsed = Core.BlocklistMath.ParseRetracted(lines, RetractedCap);
+                var lines = DomainNormalizer.NormalizeHostsLines(text.Split('\n'));
+                var parsed = BlocklistMath.ParseRetracted(lines, RetractedCap);
                 if (parsed is null)
                 {
                     GuardianLog.Write($"retracted list over the cap of {RetractedCap} -- ignored, previous list kept");
@@ -1177,7 +1175,7 @@ public sealed class GateService
             var config = GuardianConfig.Load();
             var ok = await RefreshCuratedInternalAsync(config);
             await RefreshAdListInternalAsync(config);
-            var path = GuardianPaths.CuratedStamp; File.WriteAllText(path, $"{now} {(ok ? "ok" : "fail")}");
+            File.WriteAllText(GuardianPaths.CuratedStamp, $"{now} {(ok ? "ok" : "fail")}");
             if (ok) _engine.Apply();
         }
         catch (Exception e) { GuardianLog.Write("daily list refresh failed: " + e.Message); }

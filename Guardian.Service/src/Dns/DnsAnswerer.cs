@@ -7,7 +7,7 @@ public enum BlockDecision { None, Blocked, Ad, SafeSearch }
 /// <summary>Decides, for one query, whether the filter answers it itself or forwards it.</summary>
 public static class DnsAnswerer
 {
-    const string HealthName = "health.guardian-dns.invalid";
+    public const string HealthName = "health.guardian-dns.invalid";
     const int TypeA = 1, TypeAAAA = 28;
     // Short, so an unblocked or unpaused name comes back soon after the lists change.
     const int Ttl = 60;

@@ -359,7 +359,7 @@ public sealed class DnsProxyServer : IAsyncDisposable
 
         // The .invalid top-level name never resolves on the public internet, so a correct answer
         // can only come from the filter.
-        foreach (var label in "health.guardian-dns.invalid".Split('.'))
+        foreach (var label in DnsAnswerer.HealthName.Split('.'))
         {
             m.Add((byte)label.Length);
             m.AddRange(System.Text.Encoding.ASCII.GetBytes(label));

@@ -68,11 +68,11 @@ public sealed class PipeServer
                 | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes
                 | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions, AccessControlType.Allow));
 
-        // Pipe name is a fixed contract with the client programs; renaming it here without
-        // changing every client leaves them unable to connect. MaxAllowedServerInstances lets
-        // other instances be created, but this loop only ever has one live at a time.
+        // Pipe name is a fixed contract with the client programs, shared through Protocol.PipeName.
+        // MaxAllowedServerInstances lets other instances be created, but this loop only ever has
+        // one live at a time.
         return NamedPipeServerStreamAcl.Create(
-            "app.bradeno.guardian.pipe",
+            Protocol.PipeName,
             PipeDirection.InOut,
             NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte,
@@ -143,8 +143,8 @@ public sealed class PipeServer
             case IpcCommand.Install:
             {
                 var p = Payload<InstallRequest>(req);
-                var (ok, err, message) = await _gate.InstallAsync(p.Settings, p.PartnerPassword);
-                return ok ? IpcResponse.Success(new BoolMessageResult { Value = true, Message = message }) : IpcResponse.Fail(err);
+                var (ok, err, recoveryCode) = await _gate.InstallAsync(p.Settings, p.PartnerPassword);
+                return ok ? IpcResponse.Success(new BoolMessageResult { Value = true, Message = recoveryCode }) : IpcResponse.Fail(err);
             }
 
             case IpcCommand.AddSite:
