@@ -334,11 +334,11 @@ public sealed class AccountClient
         {
             var devices = await RestAsync(HttpMethod.Get,
                 "/devices?select=id,label,platform,owner_id,last_heartbeat_at,share_reports_with_circle&order=created_at.asc") as JsonArray ?? new JsonArray();
-            var deviceIds = devices.Select(d => (string?)d?["id"]).Where(x => x is not null).ToList()!;
+            var deviceIds = devices.Select(d => (string?)d?["id"]).Where(x => x is not null).ToList();
             // A requested device is only taken if it is in the visible list. Otherwise the
             // previous choice is kept if it is still visible, and if not, the first device is
             // used.
-            if (selectDevice is not null && deviceIds.Contains(selectDevice!)) _selectedDevice = selectDevice;
+            if (selectDevice is not null && deviceIds.Contains(selectDevice)) _selectedDevice = selectDevice;
             if (_selectedDevice is null || !deviceIds.Contains(_selectedDevice))
                 _selectedDevice = deviceIds.FirstOrDefault();
 
@@ -562,12 +562,12 @@ public sealed class AccountClient
             var dev = await RestAsync(HttpMethod.Get,
                 "/devices?id=eq." + _selectedDevice + "&select=owner_id") as JsonArray;
             // If the device lookup returns nothing, the message is posted with the partner role.
-            var owner = (string?)dev?.FirstOrDefault()?["owner_id"] == s.UserId;
+            var isOwner = (string?)dev?.FirstOrDefault()?["owner_id"] == s.UserId;
             _ = await RestAsync(HttpMethod.Post, "/messages", new JsonObject
             {
                 ["device_id"] = _selectedDevice,
                 ["author_id"] = s.UserId,
-                ["author_role"] = owner ? "owner" : "partner",
+                ["author_role"] = isOwner ? "owner" : "partner",
                 ["body"] = body,
             }, prefer: "return=representation") ?? throw new HttpRequestException("no access token");
             return null;
@@ -624,7 +624,7 @@ public sealed class AccountClient
         {
             using var req = new HttpRequestMessage(
                 HttpMethod.Post,
-                BaseUrl + "/rest/v1/rpc/record_cycle_wins");
+                RestUrl + "/rpc/record_cycle_wins");
             req.Headers.TryAddWithoutValidation("apikey", AnonKey);
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
             req.Content = new StringContent(

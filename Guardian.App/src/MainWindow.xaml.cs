@@ -78,17 +78,17 @@ public partial class MainWindow : Window
         SetState(status.Installed ? "guardian-online" : "guardian-offline");
         string unlockText = status.Unlock.Phase switch
         {
-            Guardian.Core.UnlockPhase.Cooling => $"unlock pending — {status.Unlock.MinutesRemaining} min remaining",
-            Guardian.Core.UnlockPhase.Mature => "unlock MATURED — uninstall permitted",
+            UnlockPhase.Cooling => $"unlock pending — {status.Unlock.MinutesRemaining} min remaining",
+            UnlockPhase.Mature => "unlock MATURED — uninstall permitted",
             _ => "fully locked",
         };
 
-        string engine = status.Mode == Guardian.Core.EngineMode.Dns
+        string engine = status.Mode == EngineMode.Dns
             ? $"DNS proxy ({(status.DnsRedirected ? "system DNS redirected" : "not redirected")})"
             : "hosts file";
 
         // The Honor Guard tab is only shown in Honor Guard mode.
-        HonorGuardTab.Visibility = status.AccountabilityMode == Guardian.Core.GuardianMode.HonorGuard
+        HonorGuardTab.Visibility = status.AccountabilityMode == GuardianMode.HonorGuard
             ? Visibility.Visible
             : Visibility.Collapsed;
 
@@ -358,7 +358,7 @@ public partial class MainWindow : Window
             if (!ok || state is null) { Show("Error: " + (error ?? "no reply from the service")); return; }
             // The service answers a wrong password with ok and Phase None rather than an error. So
             // None here means no cooling-off window was started, not that the call failed.
-            Show(state.Phase == Guardian.Core.UnlockPhase.None
+            Show(state.Phase == UnlockPhase.None
                 ? "Incorrect password — no unlock started."
                 : $"Unlock requested. {state.MinutesRemaining} min until uninstall is permitted.");
             await RefreshAsync();

@@ -202,11 +202,9 @@ public sealed class UiBridge
             }
             case "account.guardians":
             {
-                // The guardians card's list. Its own id before the await, same rule as every
-                // other case.
-                var gid = id;
+                // The guardians card's list.
                 var list = await AccountClient.Shared.LoadGuardiansAsync();
-                Reply(gid, true, ToElement(list));
+                Reply(id, true, ToElement(list));
                 break;
             }
             case "circle.load":
@@ -226,24 +224,21 @@ public sealed class UiBridge
                             emails.Add(s);
                     }
                 }
-                var gid = id;
                 var result = await AccountClient.Shared.LoadCircleAsync(
                     deviceId.Length > 0 ? deviceId : null, emails);
-                Reply(gid, true, ToElement(result));
+                Reply(id, true, ToElement(result));
                 break;
             }
             case "circle.send":
             {
-                var gid = id;
                 var err = await AccountClient.Shared.SendMessageAsync(Str(payload, "text"));
-                Reply(gid, err is null, error: err);
+                Reply(id, err is null, error: err);
                 break;
             }
             case "circle.sendOwn":
             {
-                var gid = id;
                 var err = await AccountClient.Shared.SendToOwnCircleAsync(Str(payload, "text"));
-                Reply(gid, err is null, error: err);
+                Reply(id, err is null, error: err);
                 break;
             }
             case "cycle.wins":
@@ -253,9 +248,8 @@ public sealed class UiBridge
                             && w.TryGetProperty("count", out var v)
                             && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n)
                     ? n : 0;
-                var gid = id;
                 var sent = await AccountClient.Shared.RecordCycleWinsAsync(count);
-                Reply(gid, sent, error: sent ? null : "not recorded");
+                Reply(id, sent, error: sent ? null : "not recorded");
                 break;
             }
             case "circle.share":
@@ -263,9 +257,8 @@ public sealed class UiBridge
                 // The account circle's share toggle - the page reports what it shows.
                 var on = payload is { ValueKind: JsonValueKind.Object } sh
                          && sh.TryGetProperty("on", out var oe) && oe.ValueKind == JsonValueKind.True;
-                var gid = id;
                 var err = await AccountClient.Shared.SetShareReportsAsync(on);
-                Reply(gid, err is null, error: err);
+                Reply(id, err is null, error: err);
                 break;
             }
             case "pair.mint":
